@@ -1,4 +1,7 @@
 using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text;
@@ -7,7 +10,8 @@ using DorbeVio;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 // Every form test runs on one WinForms thread, with the config folder in a temporary folder
-// and stubs/rasdial.exe on PATH, dialling a phonebook and keeping a state file of the tests' own.
+// and stubs/rasdial.exe on PATH, dialling a phonebook and keeping a state file of the tests' own;
+// the IP lookup goes to a port on this machine, where stubs/ipecho.py listens while a test runs it.
 public abstract class FormTests
 {
     private static readonly BlockingCollection<Action> Work = new();
@@ -15,15 +19,23 @@ public abstract class FormTests
     protected static readonly string ConfigFile = Path.Combine(Home, "nenevpn", "config.json");
     protected static readonly string State = Path.Combine(Home, "rasdial.state");
     protected const string PptpPassword = "p\"a\\ss\\";
+    protected static readonly string Stubs;
+    protected static readonly int IpPort;
 
     static FormTests()
     {
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
-        var stubs = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(stubs, "stubs")))
-            stubs = Path.GetDirectoryName(stubs)!;
-        Environment.SetEnvironmentVariable("PATH", Path.Combine(stubs, "stubs") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        Stubs = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(Stubs, "stubs")))
+            Stubs = Path.GetDirectoryName(Stubs)!;
+        Stubs = Path.Combine(Stubs, "stubs");
+        Environment.SetEnvironmentVariable("PATH", Stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        var free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        IpPort = ((IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        Environment.SetEnvironmentVariable("NENEVPN_IP_URL", $"http://127.0.0.1:{IpPort}/");
         Environment.SetEnvironmentVariable("RASDIAL_STATE", State);
         Environment.SetEnvironmentVariable("RASDIAL_PHONEBOOK", Path.Combine(Home, "rasphone.pbk"));
         File.WriteAllText(Path.Combine(Home, "rasphone.pbk"),
@@ -248,4 +260,28 @@ public class TrayTests : FormTests
         Menu(form, "종료").PerformClick();
         Assert.True(form.IsDisposed);
     });
+}
+
+public class IpTests : FormTests
+{
+    [Fact]
+    public void Ip_label_shows_the_lookup_answer_and_then_that_it_is_gone()
+    {
+        using var server = Process.Start(new ProcessStartInfo("python3", $"\"{Stubs}/ipecho.py\" {IpPort}") { UseShellExecute = false })!;
+        try
+        {
+            OnUi(form =>
+            {
+                var ip = Field<Label>(form, "_ipLabel");
+                Assert.True(Until(() => ip.Text == "현재 IP: 127.0.0.1"), ip.Text);
+                server.Kill();
+                Assert.True(Until(() => ip.Text == "현재 IP: 확인 불가"), ip.Text);
+            });
+        }
+        finally
+        {
+            if (!server.HasExited)
+                server.Kill();
+        }
+    }
 }

@@ -21,6 +21,9 @@ namespace DorbeVio
 
         private static readonly string ConfigFile = Path.Combine(ConfigDir, "config.json");
 
+        private static readonly string IpLookupUrl =
+            Environment.GetEnvironmentVariable("NENEVPN_IP_URL") ?? "https://api.ipify.org";
+
         private bool _wasConnected;
         private bool _allowClose;
 
@@ -351,7 +354,7 @@ namespace DorbeVio
 
             try
             {
-                var ip = await _http.GetStringAsync("https://api.ipify.org");
+                var ip = await _http.GetStringAsync(IpLookupUrl);
                 _ipLabel.Text = "현재 IP: " + ip.Trim();
             }
             catch

@@ -99,6 +99,9 @@ public abstract class FormTests
 
     protected static string Status(Form1 form) => Field<Label>(form, "_statusLabel").Text;
 
+    protected static void AssertStatusBecomes(Form1 form, string status) =>
+        Assert.True(Until(() => Status(form) == status), Status(form));
+
     protected static ToolStripItem Menu(Form1 form, string text) =>
         Field<ContextMenuStrip>(form, "_trayMenu").Items.Cast<ToolStripItem>().Single(i => i.Text == text);
 
@@ -162,7 +165,7 @@ public class VpnTests : FormTests
         Type(form, "nene", "nene1234");
         Find<Button>(form, "연결하기").PerformClick();
 
-        Assert.True(Until(() => Status(form) == "상태: 사용중"), Status(form));
+        AssertStatusBecomes(form, "상태: 사용중");
         Assert.Equal(new[] { "nenevpn" }, File.ReadAllLines(State));
         var saved = File.ReadAllText(ConfigFile);
         Assert.Contains("\"user\":\"nene\"", saved);
@@ -186,7 +189,7 @@ public class VpnTests : FormTests
         Type(form, "nene", PptpPassword);
         Find<Button>(form, "연결하기").PerformClick();
 
-        Assert.True(Until(() => Status(form) == "상태: 사용중"), Status(form));
+        AssertStatusBecomes(form, "상태: 사용중");
         Assert.Equal(new[] { "nenevpn_pptp" }, File.ReadAllLines(State));
     });
 
@@ -195,11 +198,11 @@ public class VpnTests : FormTests
     {
         Type(form, "nene", "nene1234");
         Find<Button>(form, "연결하기").PerformClick();
-        Assert.True(Until(() => Status(form) == "상태: 사용중"), Status(form));
+        AssertStatusBecomes(form, "상태: 사용중");
 
         Menu(form, "열기").PerformClick();
         Find<Button>(form, "연결끊기").PerformClick();
-        Assert.True(Until(() => Status(form) == "상태: 연결 안됨"), Status(form));
+        AssertStatusBecomes(form, "상태: 연결 안됨");
         Assert.Empty(File.ReadAllText(State));
     });
 
@@ -221,7 +224,7 @@ public class VpnTests : FormTests
         var message = PressForMessage(form, "연결하기");
         Assert.StartsWith("연결에 실패했습니다.", message);
         Assert.Contains("Remote Access error 691", message);
-        Assert.True(Until(() => Status(form) == "상태: 연결 안됨"), Status(form));
+        AssertStatusBecomes(form, "상태: 연결 안됨");
         Assert.Empty(File.ReadAllText(State));
     });
 
@@ -242,10 +245,10 @@ public class TrayTests : FormTests
     {
         Type(form, "nene", "nene1234");
         Menu(form, "연결하기").PerformClick();
-        Assert.True(Until(() => Status(form) == "상태: 사용중"), Status(form));
+        AssertStatusBecomes(form, "상태: 사용중");
 
         Menu(form, "연결끊기").PerformClick();
-        Assert.True(Until(() => Status(form) == "상태: 연결 안됨"), Status(form));
+        AssertStatusBecomes(form, "상태: 연결 안됨");
         Assert.Empty(File.ReadAllText(State));
     });
 

@@ -263,6 +263,15 @@ public class TrayTests : FormTests
         Menu(form, "종료").PerformClick();
         Assert.True(form.IsDisposed);
     });
+
+    [Fact]
+    public void Windows_shutting_down_is_not_held_up_by_hiding() => OnUi(form =>
+    {
+        var closing = new FormClosingEventArgs(CloseReason.WindowsShutDown, false);
+        typeof(Form).GetMethod("OnFormClosing", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(form, new object[] { closing });
+        Assert.False(closing.Cancel);
+        Assert.True(form.Visible);
+    });
 }
 
 public class IpTests : FormTests

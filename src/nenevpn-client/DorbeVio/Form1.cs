@@ -138,7 +138,7 @@ namespace DorbeVio
 
             FormClosing += (_, e) =>
             {
-                if (!_allowClose)
+                if (!_allowClose && e.CloseReason == CloseReason.UserClosing)
                 {
                     e.Cancel = true;
                     Hide();
